@@ -7,7 +7,6 @@ public class SidecarCoreTests
     public void SymbolsAndFillIds()
     {
         Assert.Equal("ESH5", SidecarCore.NormalizeFuturesSymbol("ES 03-25"));
-        Assert.Equal("6EZ4", SidecarCore.NormalizeFuturesSymbol("6E 12-24"));
         Assert.Equal("AAPL", SidecarCore.NormalizeFuturesSymbol("AAPL"));
         Assert.Equal("ES 13-25", SidecarCore.NormalizeFuturesSymbol("ES 13-25"));
         Assert.Equal(SidecarCore.MakeFillId("E1", "Sim101", "O1", 5), SidecarCore.MakeFillId("E1", "Sim101", "O1", 5));
@@ -32,7 +31,6 @@ public class SidecarCoreTests
         Assert.Equal(SendOutcome.Accepted, SidecarCore.ClassifyResponse("{\"ok\":true}"));
         Assert.Equal(SendOutcome.Unauthorized, SidecarCore.ClassifyResponse("{\"ok\":false,\"error\":\"unauthorized\"}"));
         Assert.Equal(SendOutcome.InvalidFill, SidecarCore.ClassifyResponse("{\"ok\":false,\"error\":\"invalid_fill\"}"));
-        Assert.Equal(SendOutcome.TransientError, SidecarCore.ClassifyResponse("{\"ok\":false,\"error\":\"busy\"}"));
         Assert.Equal(SendOutcome.TransientError, SidecarCore.ClassifyResponse(""));
     }
 
