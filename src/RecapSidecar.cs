@@ -403,7 +403,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Timestamp = timestamp
             };
 
-            var pf = new PendingPost
+            var post = new PendingPost
             {
                 Path = "/v1/fills",
                 Json = Recap.SidecarCore.BuildFillJson(rec),
@@ -411,12 +411,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                               " (ts=" + timestamp + ")"
             };
 
-            LogVerbose("Recap: queuing " + pf.Label);
+            LogVerbose("Recap: queuing " + post.Label);
 
             try
             {
                 if (queue != null)
-                    queue.Add(pf);
+                    queue.Add(post);
             }
             catch (Exception ex)
             {
@@ -494,18 +494,18 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return;
 
             string timestamp = Recap.SidecarCore.FormatRfc3339Utc(DateTime.UtcNow);
-            var pf = new PendingPost
+            var post = new PendingPost
             {
                 Path = "/v1/position",
                 Json = Recap.SidecarCore.BuildPositionJson(account, instrument, signed, avgPrice, timestamp),
                 Label = "position snapshot " + instrument + " net=" + signed + " avg=" + Recap.SidecarCore.FormatJsonNumber(avgPrice) +
                               " (ts=" + timestamp + ")"
             };
-            LogVerbose("Recap: queuing " + pf.Label);
+            LogVerbose("Recap: queuing " + post.Label);
             try
             {
                 if (queue != null)
-                    queue.Add(pf);
+                    queue.Add(post);
             }
             catch (Exception ex)
             {
@@ -546,11 +546,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             while (running)
             {
-                PendingPost pf;
+                PendingPost post;
                 try
                 {
                     // 500ms poll so NT8 termination can exit promptly even if Stop() isn't reached.
-                    if (!queue.TryTake(out pf, 500))
+                    if (!queue.TryTake(out post, 500))
                         continue;
                 }
                 catch (Exception)
@@ -563,21 +563,21 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Retry while running until the post is accepted or rejected as invalid.
                 while (running)
                 {
-                    var outcome = TrySend(pf);
+                    var outcome = TrySend(post);
                     if (outcome == Recap.SendOutcome.Accepted)
                     {
-                        LogVerbose("Recap: accepted  " + pf.Label);
+                        LogVerbose("Recap: accepted  " + post.Label);
                         break;
                     }
                     if (outcome == Recap.SendOutcome.InvalidFill)
                     {
-                        LogNotable("Recap: rejected as invalid; skipping  " + pf.Label, LogLevel.Warning);
+                        LogNotable("Recap: rejected as invalid; skipping  " + post.Label, LogLevel.Warning);
                         break;
                     }
                     if (outcome == Recap.SendOutcome.Unauthorized)
                         LogNotable("Recap: 401 unauthorized (token rejected); re-reading sidecar.json and retrying.", LogLevel.Warning);
                     else
-                        LogNotable("Recap: transient error; will retry  " + pf.Label, LogLevel.Warning);
+                        LogNotable("Recap: transient error; will retry  " + post.Label, LogLevel.Warning);
                     // Unauthorized and transient outcomes both retry the same post after the
                     // backoff; the next TrySend re-reads sidecar.json, which can pick up a new
                     // token.
@@ -587,7 +587,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        private Recap.SendOutcome TrySend(PendingPost pf)
+        private Recap.SendOutcome TrySend(PendingPost post)
         {
             string baseUrl, token;
             ResolveEndpoint(out baseUrl, out token);
@@ -605,12 +605,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             const string source = "ninjatrader/" + SIDECAR_VERSION;
             try
             {
-                using (var req = new HttpRequestMessage(HttpMethod.Post, baseUrl + pf.Path))
+                using (var req = new HttpRequestMessage(HttpMethod.Post, baseUrl + post.Path))
                 {
                     req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
                     req.Headers.TryAddWithoutValidation("X-Recap-Sidecar", source);
                     // UTF8Encoding(false) = UTF-8 without a BOM.
-                    var content = new StringContent(pf.Json, new UTF8Encoding(false));
+                    var content = new StringContent(post.Json, new UTF8Encoding(false));
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                     req.Content = content;
 
