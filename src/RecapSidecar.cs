@@ -303,8 +303,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Only added executions are fills; start-of-day (SOD) replays are skipped
                 // unless existing executions are forwarded.
                 if (e.Operation != Operation.Add) return;
-                // Start-of-day replays are only forwarded when forward_existing is set; otherwise
-                // just live additions count as fills.
                 if (!forwardExisting && e.IsSod) return;
 
                 HandleExecution(e.Execution);
